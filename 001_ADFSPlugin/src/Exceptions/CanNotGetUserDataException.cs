@@ -1,0 +1,11 @@
+using Rublon.Sdk.Core.Exception;
+
+namespace ADFS_Plugin.Exceptions
+{
+    public class CanNotGetUserDataException : RublonException
+    {
+        public CanNotGetUserDataException(string message) : base(message)
+        {
+        }
+    }
+}
