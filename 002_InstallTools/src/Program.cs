@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using log4net;
 using ADFS_Plugin.ADFSAdapters;
 using CommandLine;
-using Norrora.Sdk.TwoFactor.API;
+using Rublon.Sdk.TwoFactor.API;
 using System.Management.Automation.Runspaces;
 
 

@@ -6,9 +6,9 @@ using System.Management.Automation.Runspaces;
 using log4net;
 using System.Diagnostics;
 using Microsoft.PowerShell;
-using Norrora.Sdk.TwoFactor.API;
-using Norrora.Sdk.TwoFactor;
-using Norrora.Sdk.Core;
+using Rublon.Sdk.TwoFactor.API;
+using Rublon.Sdk.TwoFactor;
+using Rublon.Sdk.Core;
 
 namespace InstallTools.Actions
 {
@@ -49,7 +49,7 @@ namespace InstallTools.Actions
             try
             {
                 new AppInit(
-                     new Norrora.Sdk.TwoFactor.Norrora(systemToken, key, api, "", 0, "", "", 0),
+                     new Rublon.Sdk.TwoFactor.Rublon(systemToken, key, api, "", 0, "", "", 0),
                      Constants.CurrentVersion, failmode, sendUpn, systemToken, key).Perform();
             }
             catch (Exception ex)
