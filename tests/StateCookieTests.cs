@@ -48,10 +48,12 @@ namespace Tests
         public void StateIsSetCheckedAndLoggedOut()
         {
             var request = Request();
-            var state = new CookieBasedRublonStateFactory { CookieName = "rublon", SettingsProvider = new Settings() }.Create(request);
+            var factory = new CookieBasedRublonStateFactory { CookieName = "rublon", SettingsProvider = new Settings() };
+            var state = factory.Create(request, "alice@example.com");
             Assert.False(state.IsAuthenticatedWithRublon());
             state.SetAuthenticatedWithRublon();
             Assert.True(state.IsAuthenticatedWithRublon());
+            Assert.False(factory.Create(request, "bob@example.com").IsAuthenticatedWithRublon());
             state.LogOutFromRublon();
             Assert.True(request.Cookies["rublon"].Expired);
         }

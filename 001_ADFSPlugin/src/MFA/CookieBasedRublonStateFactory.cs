@@ -12,14 +12,15 @@ namespace ADFS_Plugin.MFA
 
         public ISettingsProvider SettingsProvider { get; set; }
 
-        public IRublonState Create(HttpListenerRequest listenerRequest)
+        public IRublonState Create(HttpListenerRequest listenerRequest, string userName)
         {
             log.Debug("Creating rublon state");
             ApplicationSettings settings = SettingsProvider.LoadSettings();
             log.DebugFormat("Settings: {0}", settings.ToString());
             var cookieBasedState = new CookieBasedState(listenerRequest)
             {
-                CookieName = CookieName
+                CookieName = CookieName,
+                UserName = userName
             };
             log.DebugFormat("Creating token handler, auth token life time: {0}s", settings.AuthCookieLifeDurationSec);
             cookieBasedState.AuthenticationTokenHandler = new HMACSha256AuthenticationTokenHandler()

@@ -17,6 +17,11 @@ namespace ADFS_Plugin.MFA
 
         public string CookieName { get; set; } = DEFAULT_COOKIE_NAME;
 
+        /// <summary>
+        /// The account that signs in; it is part of the token, so a cookie holds for that account alone.
+        /// </summary>
+        public string UserName { get; set; }
+
         public CookieBasedState(HttpListenerRequest listenerRequest)
         {
             this.listenerRequest = listenerRequest;
@@ -52,7 +57,11 @@ namespace ADFS_Plugin.MFA
         {
 
             log.Debug("Unregistering cookie by setting expire date");
-            listenerRequest.Cookies[CookieName].Expires = DateTime.Now.AddDays(-10);
+            Cookie rublonCookie = listenerRequest.Cookies[CookieName];
+            if (rublonCookie != null)
+            {
+                rublonCookie.Expires = DateTime.Now.AddDays(-10);
+            }
         }
 
         public void SetAuthenticatedWithRublon()
@@ -76,7 +85,7 @@ namespace ADFS_Plugin.MFA
 
         private string CreateTokenPayload()
         {
-            return listenerRequest.UserHostName + "|" + CookieName;
+            return listenerRequest.UserHostName + "|" + CookieName + "|" + UserName;
         }
 
         public void SetBypassedByRublon()

@@ -71,8 +71,16 @@ namespace ADFS_Plugin.MFA
             string macPart = split[2];
             string signedBodyToVerify = bodyTokenPart + Delimiter + timeTokenPart;
             string recalculatedMacPart = ComputeMAC(signedBodyToVerify);
-            
-            if(recalculatedMacPart != macPart)
+
+            // Every character is compared whatever the first difference, so the time taken does
+            // not tell how much of a signature matches.
+            int difference = recalculatedMacPart.Length ^ macPart.Length;
+            for (int i = 0; i < recalculatedMacPart.Length && i < macPart.Length; i++)
+            {
+                difference |= recalculatedMacPart[i] ^ macPart[i];
+            }
+
+            if (difference != 0)
             {
                 throw new InvalidTokenException("Token content and signature does not match");
             }

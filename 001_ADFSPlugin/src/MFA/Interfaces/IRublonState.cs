@@ -6,7 +6,7 @@ namespace ADFS_Plugin.MFA.Interfaces
     public interface IRublonState
     {
         /// <summary>
-        /// Tracks the Rublon outcome per browser; SetBypassedByRublon records a skip, as distinct
+        /// Tracks the Rublon outcome per browser and user; SetBypassedByRublon records a skip, as distinct
         /// from a completed authentication.
         /// </summary>
         bool IsAuthenticatedWithRublon();

@@ -5,8 +5,8 @@ namespace ADFS_Plugin.MFA.Interfaces
     public interface IRublonStateFactory
     {
         /// <summary>
-        /// One state object per incoming listener request.
+        /// One state object per incoming listener request and signing-in user.
         /// </summary>
-        IRublonState Create(HttpListenerRequest listenerRequest);
+        IRublonState Create(HttpListenerRequest listenerRequest, string userName);
     }
 }
