@@ -4,11 +4,17 @@ using ADFS_Plugin.Settings;
 using Rublon.Sdk.Core.Exception;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace Tests
 {
+    /// <summary>
+    /// Not run beside the other class of this collection: one changes the event log setting that
+    /// the other's child processes inherit.
+    /// </summary>
+    [Collection("Process environment")]
     public class DiagnosticsTests
     {
         [Fact]
@@ -22,6 +28,23 @@ namespace Tests
             var messages = new EventLog("Rublon for AD FS").Entries.Cast<EventLogEntry>().Select(e => e.Message).ToList();
             Assert.Contains("Event Log source for Rublon added", messages);
             Assert.Contains("Unable to prepare Rublon authentication: API_NOT_CONFIGURED", messages);
+        }
+
+        [Fact]
+        public void PipelineLoadGoesOnWhenTheEventLogCannotBeSearched()
+        {
+            var store = Path.GetTempFileName();
+            var type = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
+            try
+            {
+                new TestAdapter(new ApplicationSettings(), new FakeRublon()).OnAuthenticationPipelineLoad(null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", type);
+                File.Delete(store);
+            }
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Process environment")]
     public class InstallToolsTests
     {
         private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;

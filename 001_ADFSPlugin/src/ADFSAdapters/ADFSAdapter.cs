@@ -321,11 +321,17 @@ namespace ADFS_Plugin.ADFSAdapters
         /// <param name="configData"></param>
         public void OnAuthenticationPipelineLoad(IAuthenticationMethodConfigData configData)
         {
-            // Creating an event source needs administrative rights; LogEvent ignores write
-            // failures, so logging never breaks sign-in.
-            if (!EventLog.Exists(EVENT_LOG) || !EventLog.SourceExists(EVENT_SOURCE))
+            // Checking or creating an event source needs administrative rights; a failure here
+            // is ignored, as LogEvent ignores write failures, so logging never breaks sign-in.
+            try
             {
-                EventLog.CreateEventSource(new EventSourceCreationData(EVENT_SOURCE, EVENT_LOG));
+                if (!EventLog.Exists(EVENT_LOG) || !EventLog.SourceExists(EVENT_SOURCE))
+                {
+                    EventLog.CreateEventSource(new EventSourceCreationData(EVENT_SOURCE, EVENT_LOG));
+                }
+            }
+            catch (Exception)
+            {
             }
             _eventLog = new EventLog(EVENT_LOG, ".", EVENT_SOURCE);
             LogEvent("Event Log source for Rublon added", EventLogEntryType.Information);

@@ -20,8 +20,10 @@ namespace InstallTools.Actions
             // 40 random bytes encode to a 56-character Base64 string: 40 bytes is 13 full groups
             // of 3 plus 1 leftover, giving 14 groups of 4 with padding.
             var randomNumber = new byte[40]; 
-            var rngCsp = new RNGCryptoServiceProvider();
-            rngCsp.GetBytes(randomNumber);
+            using (var rngCsp = new RNGCryptoServiceProvider())
+            {
+                rngCsp.GetBytes(randomNumber);
+            }
             return Convert.ToBase64String(randomNumber);
         }
     }
