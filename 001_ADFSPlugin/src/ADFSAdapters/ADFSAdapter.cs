@@ -580,7 +580,7 @@ namespace ADFS_Plugin.ADFSAdapters
         /// Compares every byte whatever the first difference, so the time taken does not depend on
         /// where two signatures differ. Arrays of different length return false at once.
         /// </summary>
-        private static bool Equal(byte[] a, byte[] b) { if (a.Length != b.Length) return false; var d = 0; for (var i = 0; i < a.Length; i++) d |= a[i] ^ b[i]; return d == 0; }
+        internal static bool Equal(byte[] a, byte[] b) { if (a.Length != b.Length) return false; var d = 0; for (var i = 0; i < a.Length; i++) d |= a[i] ^ b[i]; return d == 0; }
         /// <summary>
         /// Base64url without padding. For example, the 16-byte nonce gives 24 base64 characters,
         /// and removing "==" leaves 22.

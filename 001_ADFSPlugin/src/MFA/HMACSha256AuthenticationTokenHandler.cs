@@ -1,3 +1,4 @@
+using ADFS_Plugin.ADFSAdapters;
 using ADFS_Plugin.Exceptions;
 using ADFS_Plugin.MFA.Interfaces;
 using System;
@@ -72,15 +73,7 @@ namespace ADFS_Plugin.MFA
             string signedBodyToVerify = bodyTokenPart + Delimiter + timeTokenPart;
             string recalculatedMacPart = ComputeMAC(signedBodyToVerify);
 
-            // Every character is compared whatever the first difference, so the time taken does
-            // not tell how much of a signature matches.
-            int difference = recalculatedMacPart.Length ^ macPart.Length;
-            for (int i = 0; i < recalculatedMacPart.Length && i < macPart.Length; i++)
-            {
-                difference |= recalculatedMacPart[i] ^ macPart[i];
-            }
-
-            if (difference != 0)
+            if (!CallbackUrlBuilder.Equal(StringToBytesArray(recalculatedMacPart), StringToBytesArray(macPart)))
             {
                 throw new InvalidTokenException("Token content and signature does not match");
             }
