@@ -80,7 +80,7 @@ namespace ADFS_Plugin.ADFSAdapters
         {
             settingsProvider = new WindowsRegistryBasedSettingsProvider() { BaseRegistryPath = Constants.BASE_REGISTRY_PATH };
             settings = settingsProvider.LoadSettings();
-            var rublonFactory = new ADFS_Plugin.MFA.Rublon2FAFactory(new WindowsRegistryBasedSettingsProvider() { BaseRegistryPath = Constants.BASE_REGISTRY_PATH });
+            var rublonFactory = new Rublon2FAFactory(new WindowsRegistryBasedSettingsProvider() { BaseRegistryPath = Constants.BASE_REGISTRY_PATH });
             userDataProvider = new ActiveDirectoryUserDataProvider(_eventLog) { RublonSettingsProvider = settingsProvider };
             rublon = rublonFactory.Create();
         }
@@ -119,7 +119,7 @@ namespace ADFS_Plugin.ADFSAdapters
                 // check if rublon was configured
                 if (!settings.IsAdapterConfigured())
                 {
-                    LogEvent("Unable to prepare Rublon authentication: API_NOT_CONFIGURED", System.Diagnostics.EventLogEntryType.Error);
+                    LogEvent("Unable to prepare Rublon authentication: API_NOT_CONFIGURED", EventLogEntryType.Error);
                     return new ADFSErrorPresentation("API credentials are not configured.");
                 }
                 // Runs after the configuration check, so an unconfigured adapter never writes
@@ -131,13 +131,13 @@ namespace ADFS_Plugin.ADFSAdapters
 
                 // verify if this is return/callback from Rublon authentication
                 if (query.GetValues("rublonState") != null || query.GetValues("rublonToken") != null ||
-                    query.GetValues("rublonAdfsResume") != null)
+                    query.GetValues(CallbackUrlBuilder.ResumeParameter) != null)
                 {
-                    var binding = CallbackUrlBuilder.SingleQueryValue(url, "rublonAdfsResume");
+                    var binding = CallbackUrlBuilder.SingleQueryValue(url, CallbackUrlBuilder.ResumeParameter);
                     // The binding must verify against the rebuilt address and this session's user
                     // before any rublonState or rublonToken value is trusted.
                     var expires = CallbackUrlBuilder.Validate(callback, binding, user, rublon.SecretKey);
-                    context.Data["Rublon.DiagnosticCorrelation"] = CallbackUrlBuilder.BindingFingerprint(binding);
+                    context.Data[AdfsMfaFlow.Correlation] = CallbackUrlBuilder.BindingFingerprint(binding);
                     var mfaState = CallbackUrlBuilder.SingleQueryValue(url, "rublonState");
                     // Anything other than "ok", including cancel or deny, clears the session, so
                     // the flow has to restart.
@@ -152,10 +152,10 @@ namespace ADFS_Plugin.ADFSAdapters
                     // store data for next application stage
                     context.Data["rublonToken"] = CallbackUrlBuilder.SingleQueryValue(url, "rublonToken");
                     context.Data["rublonState"] = mfaState;
-                    context.Data["RublonMfaExpires"] = expires.ToString(CultureInfo.InvariantCulture);
+                    context.Data[AdfsMfaFlow.Expires] = expires.ToString(CultureInfo.InvariantCulture);
                     // The local post that follows must arrive within the shorter window.
                     AdfsMfaFlow.LimitForLocalPost(context);
-                    context.Data["RublonStage"] = "Finalize";
+                    context.Data[AdfsMfaFlow.Phase] = AdfsMfaFlow.Finalize;
                     LogEvent("Rublon callback accepted for AD FS credentials validation" + AdfsMfaFlow.DiagnosticSuffix(context), EventLogEntryType.Information);
                     return new SkipPresentation();
                 }
@@ -164,7 +164,7 @@ namespace ADFS_Plugin.ADFSAdapters
                 callback = CallbackUrlBuilder.Create(callback, user, rublon.SecretKey, settings.MaxWaitTimeForRublonAuthenticationMs);
                 // Only a hash of the binding is stored for log correlation, not the binding
                 // itself.
-                context.Data["Rublon.DiagnosticCorrelation"] = CallbackUrlBuilder.BindingFingerprint(CallbackUrlBuilder.SingleQueryValue(new Uri(callback), "rublonAdfsResume"));
+                context.Data[AdfsMfaFlow.Correlation] = CallbackUrlBuilder.BindingFingerprint(CallbackUrlBuilder.SingleQueryValue(new Uri(callback), CallbackUrlBuilder.ResumeParameter));
 
                 var userData = userDataProvider.Get(user);
                 if (userData == null)
@@ -249,11 +249,11 @@ namespace ADFS_Plugin.ADFSAdapters
                     throw new AuthenticationFlowException("CALLBACK_SUCCESS_MISSING", "Missing Rublon callback.");
                 errorCode = "CREDENTIALS_PROCESSING_FAILED";
                 callbackHandler.Call();
-                var message = AdfsMfaFlow.Read(context.Data, "userid");
-                var validatedMessage = AdfsMfaFlow.Read(context.Data, "authUserid");
+                var expectedUser = AdfsMfaFlow.Read(context.Data, AdfsMfaFlow.User);
+                var authenticatedUser = AdfsMfaFlow.Read(context.Data, "authUserid");
                 // The user confirmed by the callback must equal, ignoring case, the user stored
                 // when the flow started.
-                if (string.IsNullOrEmpty(validatedMessage) || !string.Equals(message, validatedMessage, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrEmpty(authenticatedUser) || !string.Equals(expectedUser, authenticatedUser, StringComparison.OrdinalIgnoreCase))
                     throw new AuthenticationFlowException("CREDENTIALS_USER_MISMATCH", "The authenticated user does not match this AD FS session.");
 
                 return FinishAuthentication(context, out outgoingClaims);
@@ -272,9 +272,9 @@ namespace ADFS_Plugin.ADFSAdapters
 
         private static IAdapterPresentation CompleteBypass(IAuthenticationContext context)
         {
-            context.Data["RublonStage"] = "Bypass";
+            context.Data[AdfsMfaFlow.Phase] = AdfsMfaFlow.Bypass;
             // A bypass is honoured only if TryEndAuthentication runs within 2 minutes.
-            context.Data["RublonMfaExpires"] = DateTime.UtcNow.AddMinutes(2).Ticks.ToString(CultureInfo.InvariantCulture);
+            context.Data[AdfsMfaFlow.Expires] = DateTime.UtcNow.AddMinutes(2).Ticks.ToString(CultureInfo.InvariantCulture);
             return new SkipPresentation();
         }
 
@@ -284,7 +284,7 @@ namespace ADFS_Plugin.ADFSAdapters
             // State is cleared before claims are returned, so the same context cannot finish
             // twice.
             AdfsMfaFlow.Clear(context);
-            claims = new[] { new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/authenticationmethod", "http://schemas.microsoft.com/ws/2008/06/identity/authenticationmethod/unspecified") };
+            claims = new[] { new Claim(ClaimTypes.AuthenticationMethod, "http://schemas.microsoft.com/ws/2008/06/identity/authenticationmethod/unspecified") };
             LogEvent("TryEndAuthentication. Authentication passed" + correlation, EventLogEntryType.Information);
             return null;
         }
@@ -476,12 +476,12 @@ namespace ADFS_Plugin.ADFSAdapters
                 string.IsNullOrEmpty(rawUrl) || !rawUrl.StartsWith("/", StringComparison.Ordinal) ||
                 rawUrl.StartsWith("//", StringComparison.Ordinal) || rawUrl.IndexOf('#') >= 0)
                 throw new AuthenticationFlowException("CALLBACK_URL_INVALID", "Invalid AD FS callback address.");
-            var query = rawUrl.IndexOf('?');
-            if (query < 0) return requestUrl.GetLeftPart(UriPartial.Authority) + rawUrl;
-            var path = rawUrl.Substring(0, query);
+            var queryStart = rawUrl.IndexOf('?');
+            if (queryStart < 0) return requestUrl.GetLeftPart(UriPartial.Authority) + rawUrl;
+            var path = rawUrl.Substring(0, queryStart);
             // Drops reserved parameters, matched after URL-decoding and ignoring case, so a
             // leftover or injected resume or state value cannot travel into a new binding.
-            var pairs = rawUrl.Substring(query + 1).Split('&').Where(pair =>
+            var pairs = rawUrl.Substring(queryStart + 1).Split('&').Where(pair =>
             {
                 var separator = pair.IndexOf('=');
                 return !Reserved.Contains(HttpUtility.UrlDecode(separator < 0 ? pair : pair.Substring(0, separator)));

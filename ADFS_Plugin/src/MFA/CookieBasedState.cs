@@ -76,11 +76,10 @@ namespace ADFS_Plugin.MFA
         {
             string tokenPayload = CreateTokenPayload();
             var cookieValue = AuthenticationTokenHandler.CreateTokenForPayload(tokenPayload);
-            Cookie rublonCookie = new Cookie(CookieName, cookieValue) {
+            return new Cookie(CookieName, cookieValue) {
                 Secure = true,
                 HttpOnly = true,
             };
-            return rublonCookie;
         }
 
         private string CreateTokenPayload()

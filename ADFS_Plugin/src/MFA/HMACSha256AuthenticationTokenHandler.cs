@@ -31,8 +31,7 @@ namespace ADFS_Plugin.MFA
             string base64PayloadPart = Convert.ToBase64String(Encoding.UTF8.GetBytes(input));
             string cleanOutput = base64PayloadPart + Delimiter + TokenLifeTimeManager.GetForNewCookie();
             string macPart = ComputeMAC(cleanOutput);
-            string readyToSignOutput = cleanOutput + Delimiter + macPart;
-            return readyToSignOutput;
+            return cleanOutput + Delimiter + macPart;
         }
 
         private String ComputeMAC(String cleanInput)
@@ -43,14 +42,14 @@ namespace ADFS_Plugin.MFA
             return BytesToBase64String(hash);
         }
 
-        private String BytesToBase64String(byte[] vs)
+        private String BytesToBase64String(byte[] bytes)
         {
-            return Convert.ToBase64String(vs);
+            return Convert.ToBase64String(bytes);
         }
 
-        private static byte[] StringToBytesArray(string cleanCookieValue)
+        private static byte[] StringToBytesArray(string text)
         {
-            return Encoding.UTF8.GetBytes(cleanCookieValue);
+            return Encoding.UTF8.GetBytes(text);
         }
 
         public String GetPayload(string token)

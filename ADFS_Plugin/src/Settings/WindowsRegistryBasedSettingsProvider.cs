@@ -12,11 +12,9 @@ namespace ADFS_Plugin.Settings
 
         private string GetActualSettingName(RegistryKey keyHandle, string baseSettingName)
         {
-            var setting = keyHandle.GetValueNames().ToList()
+            return keyHandle.GetValueNames().ToList()
                 .Where(x => x.ToLower() == baseSettingName.ToLower())
                 .FirstOrDefault();
-
-            return setting;
         }
 
         public ApplicationSettings LoadSettings()
@@ -34,7 +32,7 @@ namespace ADFS_Plugin.Settings
 
                     settings.SystemToken = key.GetValue(GetActualSettingName(key, "SystemToken"), "").ToString();
                     settings.SecretKey = key.GetValue(GetActualSettingName(key, "SecretKey"), "").ToString();
-                    settings.BlockWhenAuthenticationFails = ParseFailMode((key.GetValue(GetActualSettingName(key, "FailMode"), "").ToString()));
+                    settings.BlockWhenAuthenticationFails = ParseFailMode(key.GetValue(GetActualSettingName(key, "FailMode"), "").ToString());
                     settings.ApiUrl = key.GetValue(GetActualSettingName(key, "RublonApiServer"), "https://staging-core.rublon.net").ToString();
                     settings.DebugRublonRequests = ParseDebugRublonRequest(key.GetValue(GetActualSettingName(key, "DebugRublonRequests"), "").ToString());
                     settings.RublonAuthPath = key.GetValue(GetActualSettingName(key, "rublonAuthAppPath"), "").ToString();
@@ -63,8 +61,8 @@ namespace ADFS_Plugin.Settings
 
         private string GetSecretStorageKey(RegistryKey keyHandle)
         {
-            string sessionSecretKeySettingName = "secretStorageKey";
-            string actualSettingName = GetActualSettingName(keyHandle, sessionSecretKeySettingName);
+            string secretStorageKeySettingName = "secretStorageKey";
+            string actualSettingName = GetActualSettingName(keyHandle, secretStorageKeySettingName);
             return (string)keyHandle.GetValue(actualSettingName, "");
         }
         private string GetSecretSessionKey(RegistryKey keyHandle)
@@ -126,10 +124,10 @@ namespace ADFS_Plugin.Settings
 
         private bool ParseBoolean(string v, bool defaultValue = false)
         {
-            var result = bool.TryParse(v, out bool debugRublonValues);
+            var result = bool.TryParse(v, out bool parsedValue);
             if (result)
             {
-                return debugRublonValues;
+                return parsedValue;
             }
             return false;
         }
