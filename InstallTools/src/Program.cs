@@ -40,9 +40,9 @@ namespace InstallTools
                        {
                            InstallActions.RemoveADFSModule(_eventLog);
                        })
-                       .WithParsed<CheckForADFS>(ADFSOpt =>
+                       .WithParsed<CheckForADFS>(checkOptions =>
                        {
-                           ADFSOpt.Run();
+                           checkOptions.Run();
                        })
                        .WithParsed<SecretSessionKeyOperations>(opt =>
                        {
@@ -55,7 +55,7 @@ namespace InstallTools
                            System.Environment.Exit(ExitCodes.EXIT_COMMAND_LINE_PARSING_ERROR);
                        });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Environment.Exit(ExitCodes.EXIT_ERROR);
             }

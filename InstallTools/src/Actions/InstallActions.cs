@@ -27,7 +27,7 @@ namespace InstallTools.Actions
                 LogEvent("Registering Norrora for AD FS",
                     EventLogEntryType.Information, eventLog);
                 RegisterPlugin(eventLog, opt.RegistrationStateDirectory);
-                bool failmode = opt.FailMode == "bypass" ? true : false;
+                bool failmode = opt.FailMode == "bypass";
                 // Both flags travel as bool strings, "True" or "False"; sendUpn is always "False"
                 // here.
                 PerformAppInitRequestToCore(eventLog, opt.SystemToken, opt.SecretKey, failmode.ToString(), false.ToString(), opt.API);

@@ -9,9 +9,7 @@ namespace InstallTools.Actions
 
         public static String GenerateKey()
         {
-            SecretSessionKeyGenerator gn = new SecretSessionKeyGenerator();
-
-            return gn.Generate();
+            return new SecretSessionKeyGenerator().Generate();
 
         }
         internal string Generate()
@@ -19,12 +17,12 @@ namespace InstallTools.Actions
             
             // 40 random bytes encode to a 56-character Base64 string: 40 bytes is 13 full groups
             // of 3 plus 1 leftover, giving 14 groups of 4 with padding.
-            var randomNumber = new byte[40]; 
+            var randomBytes = new byte[40]; 
             using (var rngCsp = new RNGCryptoServiceProvider())
             {
-                rngCsp.GetBytes(randomNumber);
+                rngCsp.GetBytes(randomBytes);
             }
-            return Convert.ToBase64String(randomNumber);
+            return Convert.ToBase64String(randomBytes);
         }
     }
 }
